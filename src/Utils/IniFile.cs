@@ -27,14 +27,15 @@ namespace BatchCompressor.Utils
             List<String> lines = File.Exists(path) ? new List<String>(File.ReadAllLines(path)) : new List<String>();
             int sectionEnd;
             int index = FindKey(lines, section, key, out sectionEnd);
+            String entry = key + "=" + value;
             if (index != -1)
-                lines[index] = key + "=" + value;
+                lines[index] = entry;
             else if (sectionEnd != -1)
-                lines.Insert(sectionEnd, key + "=" + value);
+                lines.Insert(sectionEnd, entry);
             else
             {
                 lines.Add("[" + section + "]");
-                lines.Add(key + "=" + value);
+                lines.Add(entry);
             }
             File.WriteAllLines(path, lines);
         }
@@ -66,12 +67,13 @@ namespace BatchCompressor.Utils
             for (int i = 0; i < lines.Count; i++)
             {
                 String line = lines[i].Trim();
+                int equals = line.IndexOf('=');
                 if (line.StartsWith("[") && line.EndsWith("]"))
                 {
                     inSection = String.Equals(line.Substring(1, line.Length - 2).Trim(), section, StringComparison.OrdinalIgnoreCase);
                 }
-                else if (inSection && line.IndexOf('=') != -1 &&
-                    String.Equals(line.Substring(0, line.IndexOf('=')).Trim(), key, StringComparison.OrdinalIgnoreCase))
+                else if (inSection && equals != -1 &&
+                    String.Equals(line.Substring(0, equals).Trim(), key, StringComparison.OrdinalIgnoreCase))
                 {
                     return i;
                 }
