@@ -92,6 +92,8 @@ namespace BatchCompressor.model
         static extern uint SuspendThread(IntPtr hThread);
         [System.Runtime.InteropServices.DllImport("kernel32.dll")]
         static extern int ResumeThread(IntPtr hThread);
+        [System.Runtime.InteropServices.DllImport("kernel32.dll")]
+        static extern bool CloseHandle(IntPtr hObject);
 
         private String folderpath;
         private String rarPath;
@@ -180,7 +182,8 @@ namespace BatchCompressor.model
                 runningProcess.BeginOutputReadLine();
                 runningProcess.WaitForExit();
                 // Clearing this makes Pause, Resume and Window_Closed skip the process once it has
-                // exited.
+                // exited and been disposed.
+                runningProcess.Dispose();
                 runningProcess = null;
             }
             if(errorsFound)
@@ -297,8 +300,8 @@ namespace BatchCompressor.model
                 {
                     currentCount++;
                     // One step per "Adding" or "Updating" line, capped at 100. Example: 37 of 148
-                    // gives 25.
-                    Progress = (int)Math.Min((currentCount * 100) / totalCount, 100);
+                    // gives 25; an empty folder counts as 1, so its own "Adding" line gives 100.
+                    Progress = (int)Math.Min((currentCount * 100) / Math.Max(totalCount, 1), 100);
                 }
             }
             
@@ -370,6 +373,7 @@ namespace BatchCompressor.model
                 }
 
                 SuspendThread(pOpenThread);
+                CloseHandle(pOpenThread);
             }
             
         }
@@ -393,6 +397,7 @@ namespace BatchCompressor.model
                 }
 
                 ResumeThread(pOpenThread);
+                CloseHandle(pOpenThread);
             }
         }
 
