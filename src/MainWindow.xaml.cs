@@ -22,7 +22,7 @@ namespace BatchCompressor
         /// Holds the tasks in the order they were added. The worker takes only those still PENDING,
         /// which lets cancelled ones be skipped.
         /// </summary>
-        ConcurrentQueue<Task> taskStack = new ConcurrentQueue<Task>();
+        ConcurrentQueue<Task> taskQueue = new ConcurrentQueue<Task>();
 
         /// <summary>
         /// Wakes the worker once it has drained the queue.
@@ -139,7 +139,7 @@ namespace BatchCompressor
             newTask.VolumeSplitKb = VolumeSplitKb;
 
             this.model.Tasks.Add(newTask);
-            taskStack.Enqueue(newTask);
+            taskQueue.Enqueue(newTask);
             taskAdded.Set();
         }
 
@@ -176,12 +176,12 @@ namespace BatchCompressor
             while (true)
             {
                 Task t = null;
-                if (taskStack.TryDequeue(out t))
+                if (taskQueue.TryDequeue(out t))
                 {
                     if(t.State == Task.TaskState.PENDING)
                         t.run();
                 }
-                if(taskStack.Count == 0)
+                if(taskQueue.Count == 0)
                 {
                     Console.WriteLine("Wait new task...");
                     taskAdded.WaitOne();
@@ -302,7 +302,7 @@ namespace BatchCompressor
             {
                 System.Collections.Generic.List<Task> tasksToRemove = new System.Collections.Generic.List<Task>();
                 foreach (Task task in dataGrid1.SelectedItems) {
-                    // Only pending tasks can be cancelled. They stay in taskStack, and the worker
+                    // Only pending tasks can be cancelled. They stay in taskQueue, and the worker
                     // skips them because their state is no longer PENDING.
                     if (task.State == Task.TaskState.PENDING)
                     {
